@@ -15,23 +15,23 @@ namespace CrossPromotion.Server
 		public string api;
 		public string args;
 		
-		private Dictionary<EParameter, object> argDic;
+		private Dictionary<Request.Parameter, object> argDic;
 		
-		public Batch(string inApi, Dictionary<EParameter, object> dic)
+		public Batch(string inApi, Dictionary<Request.Parameter, object> dic)
 		{
 			api = inApi;
 			argDic = dic;
 		}
 		
 		/// <summary>
-		/// Produces {"args":{...},"api":api}. Keys are lowercased EParameter names, values come
+		/// Produces {"args":{...},"api":api}. Keys are lowercased Request.Parameter names, values come
 		/// from ToString, and null values are left out.
 		/// </summary>
 		public JSONClass EncodeToJSONClass()
 		{
 			JSONClass root = new JSONClass();
 			JSONClass param = new JSONClass();
-			foreach(EParameter key in argDic.Keys)
+			foreach(Request.Parameter key in argDic.Keys)
 			{
 				if(argDic[key] != null)
 					param.Add(key.ToString().ToLower(), argDic[key].ToString());

@@ -80,7 +80,7 @@ namespace CrossPromotion.Server
 			return true;
 		}
 
-		public bool ParseServerResponse(EServerMethod api,byte[] jsonByteString)
+		public bool ParseServerResponse(Request.API api,byte[] jsonByteString)
 		{
 			// An empty body counts as failure.
 			if (jsonByteString.Length == 0)
@@ -100,7 +100,7 @@ namespace CrossPromotion.Server
 			return ParseServerResponse(api,json);
 		}
 
-		public bool ParseServerResponse(EServerMethod api , string jsonString)
+		public bool ParseServerResponse(Request.API api , string jsonString)
 		{
 			if (Util.IsNullOrEmpty(jsonString))
 				return false;

@@ -119,7 +119,7 @@ namespace CrossPromotion.Static
 				return false;
 			}
 			
-			return CrossPromotion.Server.Manager.CompareVersion(cVer) == chk;
+			return CrossPromotion.Manager.CompareVersion(cVer) == chk;
 		}
 	}
 	
@@ -181,7 +181,7 @@ namespace CrossPromotion.Static
 			if (now < st || ed < now)
 				return false;
 			
-			return CrossPromotion.Server.Manager.CompareVersion(cVer) == chk;
+			return CrossPromotion.Manager.CompareVersion(cVer) == chk;
 		}
 		
 		/// <summary>
@@ -210,7 +210,7 @@ namespace CrossPromotion.Static
 			if (now < st || ed < now)
 				return false;
 			
-			return CrossPromotion.Server.Manager.CompareVersion(cVer) == chk;
+			return CrossPromotion.Manager.CompareVersion(cVer) == chk;
 		}
 	}
 	

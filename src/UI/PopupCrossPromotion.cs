@@ -149,6 +149,7 @@ namespace CrossPromotion.UI
 			// Orientation is cached here for the cover and object-position code. A square screen
 			// counts as portrait, as it also does in SetSlotPosition.
 			_isVerticalMode = Screen.width < Screen.height;
+			SetObjectPosition();
 
 			CreateSlots();
 
@@ -196,7 +197,7 @@ namespace CrossPromotion.UI
 			{
 				CellCrossPromotionInfoEvent clone = m_PrefabCellEvent.index == -1 ? m_PrefabCellEvent : (CellCrossPromotionInfoEvent)Object.Instantiate(m_PrefabCellEvent);
 
-				up = CrossPromotion.Server.Manager.GetUserPromo(_spOffer.related_xpromo_id);
+				up = Manager.GetUserPromo(_spOffer.related_xpromo_id);
 
 				if(up != null && up.status == (int)CrossPromotion.Server.UserPromoStatus.Doing)
 				{

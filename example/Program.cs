@@ -1,0 +1,246 @@
+// The game's part: builds, with blank art, the objects that a Unity prefab would hold and runs one Manager job per typed command.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.UI;
+using CrossPromotion;
+using CrossPromotion.Server;
+using CrossPromotion.Static;
+using CrossPromotion.UI;
+
+namespace Example
+{
+	public static class Game
+	{
+		private const string COMMANDS = "session | install | stage N | play N | complete | confirm PROMO | start PROMO | types USERPROMO.. | cancel USERPROMO.. | banner shop|quit [APP] | list | offer | avail PROMO | contents PROMO | text KEY | goto APP | popup | select N | help | close | scroll X Y | badge | badgebtn | wait N | promos";
+
+		public static PopupCrossPromotion Popup;
+		public static Badge Badge;
+
+		public static void Main(string[] args)
+		{
+			if (args.Length < 3)
+			{
+				Console.WriteLine("usage: Example SERVER_URL PLATFORM_ID APP_ID [version=1.0.0] [platform=WindowsEditor|Android|IPhonePlayer] [market=GOOGLE|ONE_STORE] [installed=PKG,PKG] [screen=WxH]");
+				return;
+			}
+			Dictionary<string, string> options = args.Skip(3).Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
+			string option(string key, string defaultValue) => options.TryGetValue(key, out string value) ? value : defaultValue;
+
+			Application.platform = Enum.Parse<RuntimePlatform>(option("platform", "WindowsEditor"));
+			Host.InstalledPackages.UnionWith(option("installed", "").Split(',', StringSplitOptions.RemoveEmptyEntries));
+			string[] screen = option("screen", "1280x720").Split('x');
+			Screen.width = int.Parse(screen[0]);
+			Screen.height = int.Parse(screen[1]);
+			Request.ServerUrls[DEPLOY.DEV] = args[0];
+
+			Manager.Init(isSuccess => Console.WriteLine("init: " + isSuccess), DEPLOY.DEV, args[1], int.Parse(args[2]), option("version", "1.0.0"),
+				"example-device", Enum.Parse<ANDROID_MARKET>(option("market", "GOOGLE")), req =>
+				{
+					Console.WriteLine("request failed: " + req.api + " " + req.error.code + " " + req.error.msg);
+					return true;
+				});
+			Manager.AddListener_ShowCompletePopup(ids => Console.WriteLine("complete popup: promos [" + string.Join(",", ids) + "]"));
+			Manager.AddListener_SessionCallback(isExist => Console.WriteLine("session: complete promo exists " + isExist));
+			RunFrames();
+
+			Popup = BuildPopup();
+			Badge = BuildBadge();
+
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				if (line.Trim().Length == 0 || line.StartsWith("#"))
+					continue;
+				Console.WriteLine("> " + line);
+				Run(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+				RunFrames();
+			}
+		}
+
+		/// <summary>Runs frames until no request or image download is out.</summary>
+		public static void RunFrames()
+		{
+			Request request = GameObject.Find("XPromoServerRequestManager").GetComponent<Request>();
+			do
+			{
+				Host.RunFrame();
+				Thread.Sleep(2);
+			} while (request.IsWaitingForServerResponse() || Host.Waiting);
+		}
+
+		private static void Run(string[] cmd)
+		{
+			int arg(int i) => int.Parse(cmd[i]);
+			switch (cmd[0])
+			{
+			case "session": Manager.StartSession(); break;
+			case "install": Console.WriteLine("install: " + Manager.SendInstallEvent()); break;
+			case "stage": Console.WriteLine("stage clear: " + Manager.SendStageClearEvent(arg(1))); break;
+			case "play": Console.WriteLine("stage play: " + Manager.SendStagePlayEvent(arg(1))); break;
+			case "complete": Console.WriteLine("complete sent: " + Manager.SendToServerCompleteXPromo()); break;
+			case "confirm": Manager.SendXPromoRewardConfirmDone(Manager.GetUserPromo(arg(1))); break;
+			case "start": Manager.RequestUserPromo(Done("start"), cmd[1], RequestType.Normal, CrossPromotion.Server.Path.Auto); break;
+			case "types": Manager.UpdateUserPromoTypes(Done("types"), cmd.Skip(1).ToArray()); break;
+			case "cancel": Manager.RequestCancelUserPromos(Done("cancel"), cmd.Skip(1).ToArray()); break;
+			case "banner":
+				BannerInfo banner = Manager.GetXPromotionBannerInfo(cmd[1] == "shop" ? BannerInfo.Position.SHOP : BannerInfo.Position.POPUP_QUIT, cmd.Length > 2 ? arg(2) : -1);
+				Console.WriteLine(banner == null ? "banner: none" : "banner: app " + banner.app_id + " " + banner.app_name + " promo " + banner.promo_id + " " + banner.banner_img_url);
+				break;
+			case "list":
+				SpecialOffer offer = Manager.GetValidSpecialOffer();
+				foreach (Xpromo xpromo in Manager.GetValidCrossPromotionInfoList(offer != null ? offer.related_xpromo_id : 0))
+					Console.WriteLine("promotion " + xpromo.id + ": app " + xpromo.src_app_id + " -> " + xpromo.dest_app_id + " " + xpromo.rqre_key + " " + xpromo.banner_text);
+				foreach (XpromoOrder order in Manager.GetXpromoOrderList())
+					Console.WriteLine("order " + order.order + ": app " + order.dest_app_id + " promos " + order.xpromo_id_order);
+				break;
+			case "offer":
+				SpecialOffer valid = Manager.GetValidSpecialOffer();
+				Console.WriteLine("special offer enabled: " + Manager.IsSpecialOfferEnabled() + ", valid: " + (valid == null ? "none" : valid.id + " for promo " + valid.related_xpromo_id + " (" + valid.speech_bubble + ")"));
+				if (valid != null)
+					Console.WriteLine("static: " + (Manager.GetSpecialOfferStatic(valid.related_xpromo_id) != null) + ", player's: " + (Manager.GetUserSpecialOfferPromo(valid.related_xpromo_id) != null));
+				break;
+			case "avail":
+				Xpromo promo = Manager.GetXpromo(arg(1));
+				Console.WriteLine("available: " + Manager.IsAvailableXPromotion(arg(1)) + (promo == null ? "" : ", same apps: [" + string.Join(",", Manager.FindXpromDataSameWith(promo.src_app_id, promo.dest_app_id).Select(x => x.id)) + "], version against " + promo.google_c_ver + ": " + Manager.CompareVersion(promo.google_c_ver)));
+				break;
+			case "contents": Console.WriteLine("contents: " + Manager.GetXPromoContents(cmd[1])); break;
+			case "text": Console.WriteLine("text: " + Manager.GetUIText(cmd[1])); break;
+			case "goto":
+				Console.WriteLine("package: " + Manager.GetPackageId(arg(1)) + ", other market: " + Manager.GetPackageId(arg(1), true));
+				Manager.GoToApp(arg(1));
+				break;
+			case "popup":
+				Popup.SetInfo();
+				RunFrames();
+				PrintPopup();
+				break;
+			case "select":
+				Cells().First(cell => cell.index == arg(1)).m_Btn[0].OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
+				break;
+			case "help": Popup.m_Btn[0].onClick.Invoke(); Console.WriteLine("help bubble: " + Popup.m_Btn[2].gameObject.activeSelf); break;
+			case "close": Popup.m_Btn[1].onClick.Invoke(); break;
+			case "scroll":
+				Popup.m_ScrollRect.onValueChanged.Invoke(new Vector2(float.Parse(cmd[1], CultureInfo.InvariantCulture), float.Parse(cmd[2], CultureInfo.InvariantCulture)));
+				Console.WriteLine("covers: " + Shown(Popup.m_Img.Skip(2)));
+				break;
+			case "badge":
+				Badge.SetInfo(() => Console.WriteLine("badge clicked"), () => Console.WriteLine("badge timer ended"), Manager.GetValidSpecialOffer());
+				RunFrames();
+				PrintBadge();
+				break;
+			case "badgebtn": Badge.m_Btn[0].onClick.Invoke(); break;
+			case "wait":
+				for (int i = 0; i < arg(1) * 10; ++i)
+				{
+					Host.RunFrame(0.1f);
+					Thread.Sleep(100);
+				}
+				PrintBadge();
+				break;
+			case "promos":
+				for (int id = 1; id < 1000; ++id)
+				{
+					UserPromo user = Manager.GetUserPromo(id);
+					if (user != null)
+						Console.WriteLine("user promo " + user.id + ": promo " + user.promo_id + " status " + user.status + " type " + user.type + " val " + user.val + " expired " + user.expired);
+				}
+				break;
+			default: Console.WriteLine("commands: " + COMMANDS); break;
+			}
+		}
+
+		private static Request.Callback Done(string name)
+		{
+			return isSuccess => Console.WriteLine(name + ": " + isSuccess);
+		}
+
+		private static IEnumerable<CellCrossPromotionInfo> Cells()
+		{
+			return Popup.m_Rt[0].Cast<RectTransform>().Select(t => t.GetComponent<CellCrossPromotionInfo>()).Where(cell => cell != null && cell.gameObject.activeSelf).OrderBy(cell => cell.index);
+		}
+
+		private static string Shown(IEnumerable<Graphic> graphics)
+		{
+			return string.Join(" ", graphics.Where(g => g.enabled).Select(g => g is Text ? g.name + "=\"" + ((Text)g).text.Replace("\n", "\\n") + "\"" : g.name));
+		}
+
+		private static void PrintPopup()
+		{
+			Console.WriteLine("popup: " + Shown(Popup.m_Txt) + " " + Shown(Popup.m_Img) + " size " + Popup.m_Transform.sizeDelta);
+			foreach (CellCrossPromotionInfo cell in Cells())
+				Console.WriteLine("cell " + cell.index + (cell is CellCrossPromotionInfoEvent ? " (special offer)" : "") + " at " + cell.m_Transform.anchoredPosition + ": " + Shown(cell.m_Txt) + " " + Shown(cell.m_Img));
+		}
+
+		private static void PrintBadge()
+		{
+			Console.WriteLine("badge: " + Shown(Badge.m_Txt) + " " + Shown(Badge.m_Img) + " label " + Array.IndexOf(Badge.m_LabelSprite, Badge.m_Img[2].sprite));
+		}
+
+		/// <summary>A UIMono on a new, inactive object, with one child object per button, image and text; activate it once its fields are set.</summary>
+		public static T Build<T>(string name, Transform parent, string[] buttons, string[] images, string[] texts) where T : UIMono, new()
+		{
+			GameObject go = new GameObject(name);
+			go.SetActive(false);
+			go.transform.SetParent(parent);
+			T ui = go.AddComponent<T>();
+			ui.m_Btn = buttons.Select(child => Child<Button>(go, "BTN_" + child)).ToArray();
+			ui.m_Img = images.Select(child => Child<Image>(go, "IMG_" + child)).ToArray();
+			ui.m_Txt = texts.Select(child => Child<Text>(go, "TXT_" + child)).ToArray();
+			ui.m_If = new InputField[0];
+			ui.m_Rt = new RectTransform[0];
+			return ui;
+		}
+
+		private static T Child<T>(GameObject parent, string name) where T : Component, new()
+		{
+			GameObject go = new GameObject(name);
+			go.transform.SetParent(parent.transform);
+			return go.AddComponent<T>();
+		}
+
+		private static Sprite BlankSprite()
+		{
+			return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+		}
+
+		public static PopupCrossPromotion BuildPopup()
+		{
+			PopupCrossPromotion popup = Build<PopupCrossPromotion>("PopupCrossPromotion", null, new[] { "help", "close", "helpClose" },
+				new[] { "wood_pattern_1", "wood_pattern_2", "Cover_R", "Cover_L", "Cover_T", "Cover_B" }, new[] { "help_label", "label_top", "label_bottom" });
+			GameObject container = new GameObject("container");
+			container.transform.SetParent(popup.gameObject.transform);
+			popup.m_Rt = new[] { container.transform };
+			popup.m_ScrollRect = Child<ScrollRect>(popup.gameObject, "SR_brown_bg");
+			popup.m_ScrollRect.onValueChanged.AddListener(popup.OnScrollEventForCover);
+
+			popup.m_PrefabCell = Build<CellCrossPromotionInfo>("CellCrossPromotionInfo", popup.m_Rt[0], new[] { "collider" },
+				new[] { "banner", "doing", "bg", "confirm", "reward_icon" }, new[] { "confirm_label", "info", "reward_label" });
+			popup.m_PrefabCell.gameObject.transform.sizeDelta = new Vector2(185, 225);
+			popup.m_PrefabCellEvent = Build<CellCrossPromotionInfoEvent>("CellCrossPromotionInfoEvent", popup.m_Rt[0], new[] { "collider" },
+				new[] { "banner", "bg", "doing", "text_bg", "confirm", "Event", "TimeBack", "game_icon", "reward_icon" }, new[] { "info", "event_label", "reward_label" });
+			popup.m_PrefabCellEvent.gameObject.transform.sizeDelta = new Vector2(370, 225);
+			CellCrossPromotionInfoEvent cellEvent = popup.m_PrefabCellEvent;
+			cellEvent.event_labels = Enumerable.Range(0, (int)CellCrossPromotionInfoEvent.LabelStatus.MAX).Select(i => Child<Image>(cellEvent.gameObject, "IMG_label_" + i)).ToArray();
+			foreach (Image label in cellEvent.event_labels)
+				label.sprite = BlankSprite();
+			popup.m_PrefabCell.gameObject.SetActive(true);
+			cellEvent.gameObject.SetActive(true);
+			popup.OnClose = () => Console.WriteLine("popup closed");
+			popup.gameObject.SetActive(true);
+			return popup;
+		}
+
+		public static Badge BuildBadge()
+		{
+			Badge badge = Build<Badge>("Badge", null, new[] { "collider" }, new[] { "Bg", "box_front", "text", "speechbubble", "gameIcon", "time_bg" }, new[] { "speech", "time" });
+			badge.m_LabelSprite = Enumerable.Range(0, (int)Badge.LabelStatus.MAX).Select(i => BlankSprite()).ToArray();
+			badge.m_Texture = new Texture2D(128, 256);
+			badge.gameObject.SetActive(true);
+			return badge;
+		}
+	}
+}
