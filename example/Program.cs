@@ -216,6 +216,8 @@ namespace Example
 			popup.m_Rt = new[] { container.transform };
 			popup.m_ScrollRect = Child<ScrollRect>(popup.gameObject, "SR_brown_bg");
 			popup.m_ScrollRect.onValueChanged.AddListener(popup.OnScrollEventForCover);
+			foreach (Image hidden in popup.m_Img.Skip(1))
+				hidden.enabled = false;
 
 			popup.m_PrefabCell = Build<CellCrossPromotionInfo>("CellCrossPromotionInfo", popup.m_Rt[0], new[] { "collider" },
 				new[] { "banner", "doing", "bg", "confirm", "reward_icon" }, new[] { "confirm_label", "info", "reward_label" });

@@ -208,7 +208,7 @@ namespace CrossPromotion.SimpleJSON
 			{
 				if (sb.Length > 1)
 					sb.Append(',');
-				sb.Append(new JSONData(pair.Key)).Append(':').Append(pair.Value);
+				sb.Append(new JSONData(pair.Key).ToString()).Append(':').Append(pair.Value.ToString());
 			}
 			return sb.Append('}').ToString();
 		}
