@@ -165,7 +165,7 @@ namespace Example
 
 		private static string Shown(IEnumerable<Graphic> graphics)
 		{
-			return string.Join(" ", graphics.Where(g => g.enabled).Select(g => g is Text ? g.name + "=\"" + ((Text)g).text.Replace("\n", "\\n") + "\"" : g.name));
+			return string.Join(" ", graphics.Where(g => g.enabled).Select(g => g is Text ? g.name + "=\"" + ((Text)g).text?.Replace("\n", "\\n") + "\"" : g.name));
 		}
 
 		private static void PrintPopup()
