@@ -114,7 +114,7 @@ namespace CrossPromotion
 				case ANDROID_MARKET.GOOGLE:
 					return inIsAnotherMarket ? singleton.statics.app[inAppId].onestore_packageId : singleton.statics.app[inAppId].packageId;
 				case ANDROID_MARKET.ONE_STORE:
-					return inIsAnotherMarket ? singleton.statics.app[inAppId].onestore_packageId : singleton.statics.app[inAppId].packageId;
+					return inIsAnotherMarket ? singleton.statics.app[inAppId].packageId : singleton.statics.app[inAppId].onestore_packageId;
 			}
 			return null;
 		}		

@@ -28,8 +28,8 @@ namespace CrossPromotion.Tests
 			return Guid.NewGuid().ToString("N");
 		}
 
-		/// <summary>A new process of app appId: no Manager yet, the phone's state reset, PlayerPrefs kept only with keepPrefs.</summary>
-		public static void StartApp(int appId, string platformId, bool keepPrefs = false, string url = null)
+		/// <summary>A new process of app appId (on Android from One Store): no Manager yet, the phone's state reset, PlayerPrefs kept only with keepPrefs.</summary>
+		public static void StartApp(int appId, string platformId, bool keepPrefs = false, string url = null, RuntimePlatform platform = RuntimePlatform.WindowsEditor)
 		{
 			GameObject oldRequest = GameObject.Find("XPromoServerRequestManager");
 			if (oldRequest != null)
@@ -37,7 +37,7 @@ namespace CrossPromotion.Tests
 			typeof(Manager).GetField("singleton", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			if (!keepPrefs)
 				PlayerPrefs.DeleteAll();
-			Application.platform = RuntimePlatform.WindowsEditor;
+			Application.platform = platform;
 			Screen.width = 1280;
 			Screen.height = 720;
 			Host.InstalledPackages.Clear();
@@ -48,7 +48,7 @@ namespace CrossPromotion.Tests
 			Errors.Clear();
 			InitResult = null;
 			CheckErrorAnswer = true;
-			Manager.Init(isSuccess => InitResult = isSuccess, DEPLOY.DEV, platformId, appId, "1.0.0", "test-device", ANDROID_MARKET.GOOGLE, req =>
+			Manager.Init(isSuccess => InitResult = isSuccess, DEPLOY.DEV, platformId, appId, "1.0.0", "test-device", ANDROID_MARKET.ONE_STORE, req =>
 			{
 				Errors.Add(req);
 				return CheckErrorAnswer;

@@ -192,6 +192,14 @@ namespace CrossPromotion.Tests
 			Application.platform = RuntimePlatform.WindowsEditor;
 			Manager.GoToApp(2);
 			Assert.Equal(new[] { "com.example.beta", "com.example.beta.onestore", "https://play.example/beta", "beta://open", "https://apps.example/beta" }, Host.Opened);
+
+			StartApp(1, NewPlayer(), platform: RuntimePlatform.Android);
+			Assert.Equal("com.example.beta", Manager.GetPackageId(2, true));
+			Host.InstalledPackages.Add("com.example.beta");
+			Manager.GoToApp(2);
+			Host.InstalledPackages.Clear();
+			Manager.GoToApp(2);
+			Assert.Equal(new[] { "com.example.beta", "https://onestore.example/beta" }, Host.Opened);
 		}
 	}
 }
