@@ -121,6 +121,14 @@ namespace CrossPromotion.Tests
 			Game.RunFrames();
 			Assert.Equal((int)RequestType.Expired, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "https://offer.example/1" }, Host.Opened);
+
+			Host.Opened.Clear();
+			Manager.GetXpromoApp(1).special_offer_enabled = 0;
+			popup.SetInfo();
+			CellCrossPromotionInfo clone = Cells(popup)[1];
+			Assert.NotSame(popup.m_PrefabCell, clone);
+			clone.m_Btn[0].OnPointerClick(null);
+			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 		}
 
 		[Fact]
