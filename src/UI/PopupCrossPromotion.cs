@@ -148,7 +148,7 @@ namespace CrossPromotion.UI
 
 			// Orientation is cached here for the cover and object-position code. A square screen
 			// counts as portrait, as it also does in SetSlotPosition.
-			_isVerticalMode = Screen.width < Screen.height;
+			_isVerticalMode = Screen.width <= Screen.height;
 			SetObjectPosition();
 
 			CreateSlots();

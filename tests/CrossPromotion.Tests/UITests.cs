@@ -89,7 +89,7 @@ namespace CrossPromotion.Tests
 			popup.m_ScrollRect.onValueChanged.Invoke(new Vector2(1, 0));
 			Assert.False(popup.m_Img[2].enabled);
 			Screen.width = 720;
-			Screen.height = 1280;
+			Screen.height = 720;
 			popup.SetInfo();
 			popup.m_ScrollRect.onValueChanged.Invoke(new Vector2(0, 0));
 			Assert.True(popup.m_Img[4].enabled);
