@@ -172,7 +172,10 @@ namespace Example
 		{
 			Console.WriteLine("popup: " + Shown(Popup.m_Txt) + " " + Shown(Popup.m_Img) + " size " + Popup.m_Transform.sizeDelta);
 			foreach (CellCrossPromotionInfo cell in Cells())
-				Console.WriteLine("cell " + cell.index + (cell is CellCrossPromotionInfoEvent ? " (special offer)" : "") + " at " + cell.m_Transform.anchoredPosition + ": " + Shown(cell.m_Txt) + " " + Shown(cell.m_Img));
+			{
+				string status = cell.m_Img.Any(image => image.enabled && image.name == "IMG_doing") ? "doing" : cell.m_Txt.Any(text => text.enabled && text.name == "TXT_confirm_label") ? "done" : "new";
+				Console.WriteLine("cell " + cell.index + (cell is CellCrossPromotionInfoEvent ? " (special offer)" : "") + " " + status + " at " + cell.m_Transform.anchoredPosition + ": " + Shown(cell.m_Txt) + " " + Shown(cell.m_Img));
+			}
 		}
 
 		private static void PrintBadge()
