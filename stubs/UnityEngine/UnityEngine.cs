@@ -4,9 +4,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -227,11 +229,8 @@ namespace UnityEngine
 		[SerializeField] Vector3 m_LocalScale = Vector3.one;
 
 		public Transform parent { get; private set; }
-		public int childCount { get { return children.Count; } }
 		public Vector3 position { get { return m_Position; } set { m_Position = value; } }
 		public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
-
-		public Transform GetChild(int index) { return children[index]; }
 
 		public void SetParent(Transform parent)
 		{
@@ -277,7 +276,6 @@ namespace UnityEngine
 		}
 
 		public void StopCoroutine(string methodName) { Coroutine.Stop(co => ReferenceEquals(co.owner, this) && co.name == methodName); }
-		public void StopAllCoroutines() { Coroutine.Stop(co => ReferenceEquals(co.owner, this)); }
 	}
 
 	public class YieldInstruction { }
@@ -371,6 +369,8 @@ namespace UnityEngine
 	{
 		public static HashSet<string> InstalledPackages = new HashSet<string>();
 		public static List<string> Opened = new List<string>();
+		/// <summary>The file that keeps PlayerPrefs across launches; null keeps them in memory.</summary>
+		public static string PrefsFile;
 
 		public static bool Waiting { get { return Coroutine.running.Exists(co => co.wait is WWW && co.Live); } }
 
@@ -383,7 +383,7 @@ namespace UnityEngine
 		}
 	}
 
-	public enum RuntimePlatform { WindowsEditor, Android, IPhonePlayer, OSXEditor, LinuxEditor }
+	public enum RuntimePlatform { WindowsEditor, Android, IPhonePlayer }
 
 	public static class Application
 	{
@@ -423,20 +423,33 @@ namespace UnityEngine
 	public static class Debug
 	{
 		public static void Log(object message) { Console.Out.WriteLine(message); }
-		public static void LogWarning(object message) { Console.Error.WriteLine(message); }
 		public static void LogError(object message) { Console.Error.WriteLine(message); }
 	}
 
 	public static class PlayerPrefs
 	{
-		static readonly Dictionary<string, object> prefs = new Dictionary<string, object>();
-		public static string GetString(string key, string defaultValue = "") { return prefs.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
-		public static void SetString(string key, string value) { prefs[key] = value; }
-		public static int GetInt(string key, int defaultValue = 0) { return prefs.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
-		public static void SetInt(string key, int value) { prefs[key] = value; }
-		public static bool HasKey(string key) { return prefs.ContainsKey(key); }
-		public static void DeleteKey(string key) { prefs.Remove(key); }
-		public static void DeleteAll() { prefs.Clear(); }
+		static Dictionary<string, string> prefs;
+
+		static Dictionary<string, string> Prefs
+		{
+			get
+			{
+				if (prefs == null)
+					prefs = Host.PrefsFile != null && File.Exists(Host.PrefsFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Host.PrefsFile)) : new Dictionary<string, string>();
+				return prefs;
+			}
+		}
+
+		static void Write()
+		{
+			if (Host.PrefsFile != null)
+				File.WriteAllText(Host.PrefsFile, JsonSerializer.Serialize(prefs));
+		}
+
+		public static string GetString(string key, string defaultValue = "") { return Prefs.TryGetValue(key, out string value) ? value : defaultValue; }
+		public static void SetString(string key, string value) { Prefs[key] = value; Write(); }
+		public static void DeleteKey(string key) { Prefs.Remove(key); Write(); }
+		public static void DeleteAll() { Prefs.Clear(); Write(); }
 		public static void Save() { }
 	}
 
@@ -569,7 +582,6 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
 		public static Color white { get { return new Color(1, 1, 1); } }
 		public static Color clear { get { return new Color(0, 0, 0, 0); } }
-		public static Color black { get { return new Color(0, 0, 0); } }
 		public static bool operator ==(Color p, Color q) { return p.r == q.r && p.g == q.g && p.b == q.b && p.a == q.a; }
 		public static bool operator !=(Color p, Color q) { return !(p == q); }
 		public override bool Equals(object other) { return other is Color c && this == c; }
