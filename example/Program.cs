@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.EventSystems;
 using CrossPromotion;
 using CrossPromotion.Server;
 using CrossPromotion.Static;
@@ -15,7 +16,7 @@ namespace Example
 {
 	public static class Game
 	{
-		private const string COMMANDS = "session | install | stage N | play N | complete | confirm PROMO | start PROMO | types USERPROMO.. | cancel USERPROMO.. | banner shop|quit [APP] | list | offer | avail PROMO | contents PROMO | text KEY | goto APP | popup | select N | help | close | scroll X Y | badge | badgebtn | wait N | promos";
+		private const string COMMANDS = "session | install | stage N | play N | complete | confirm PROMO | start PROMO | types USERPROMO.. | cancel USERPROMO.. | banner shop|quit [APP] | list | offer | avail PROMO | contents PROMO | text KEY | goto APP | popup | select N | drag N D | help | close | scroll X Y | badge | badgebtn | wait N | promos";
 
 		public static PopupCrossPromotion Popup;
 		public static Badge Badge;
@@ -24,7 +25,7 @@ namespace Example
 		{
 			if (args.Length < 3)
 			{
-				Console.WriteLine("usage: Example SERVER_URL PLATFORM_ID APP_ID [version=1.0.0] [platform=WindowsEditor|Android|IPhonePlayer] [market=GOOGLE|ONE_STORE] [installed=PKG,PKG] [screen=WxH]");
+				Console.WriteLine("usage: Example SERVER_URL PLATFORM_ID APP_ID [version=1.0.0] [platform=WindowsEditor|Android|IPhonePlayer] [market=GOOGLE|ONE_STORE] [installed=PKG,PKG] [screen=WxH] [prefs=FILE]");
 				return;
 			}
 			Dictionary<string, string> options = args.Skip(3).Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
@@ -36,6 +37,7 @@ namespace Example
 			Screen.width = int.Parse(screen[0]);
 			Screen.height = int.Parse(screen[1]);
 			Request.ServerUrls[DEPLOY.DEV] = args[0];
+			Host.PrefsFile = option("prefs", null);
 
 			Manager.Init(isSuccess => Console.WriteLine("init: " + isSuccess), DEPLOY.DEV, args[1], int.Parse(args[2]), option("version", "1.0.0"),
 				"example-device", Enum.Parse<ANDROID_MARKET>(option("market", "GOOGLE")), req =>
@@ -56,7 +58,14 @@ namespace Example
 				if (line.Trim().Length == 0 || line.StartsWith("#"))
 					continue;
 				Console.WriteLine("> " + line);
-				Run(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+				try
+				{
+					Run(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+				}
+				catch (Mistake)
+				{
+					Console.WriteLine("commands: " + COMMANDS);
+				}
 				RunFrames();
 			}
 		}
@@ -74,7 +83,9 @@ namespace Example
 
 		private static void Run(string[] cmd)
 		{
-			int arg(int i) => int.Parse(cmd[i]);
+			string word(int i) => i < cmd.Length ? cmd[i] : throw new Mistake();
+			int arg(int i) => int.TryParse(word(i), out int value) ? value : throw new Mistake();
+			float number(int i) => float.TryParse(word(i), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : throw new Mistake();
 			switch (cmd[0])
 			{
 			case "session": Manager.StartSession(); break;
@@ -82,12 +93,18 @@ namespace Example
 			case "stage": Console.WriteLine("stage clear: " + Manager.SendStageClearEvent(arg(1))); break;
 			case "play": Console.WriteLine("stage play: " + Manager.SendStagePlayEvent(arg(1))); break;
 			case "complete": Console.WriteLine("complete sent: " + Manager.SendToServerCompleteXPromo()); break;
-			case "confirm": Manager.SendXPromoRewardConfirmDone(Manager.GetUserPromo(arg(1))); break;
-			case "start": Manager.RequestUserPromo(Done("start"), cmd[1], RequestType.Normal, CrossPromotion.Server.Path.Auto); break;
+			case "confirm":
+				UserPromo confirmed = Manager.GetUserPromo(arg(1));
+				if (confirmed == null)
+					Console.WriteLine("confirm: the player has no user promo " + arg(1));
+				else
+					Manager.SendXPromoRewardConfirmDone(confirmed);
+				break;
+			case "start": Manager.RequestUserPromo(Done("start"), arg(1).ToString(), RequestType.Normal, CrossPromotion.Server.Path.Auto); break;
 			case "types": Manager.UpdateUserPromoTypes(Done("types"), cmd.Skip(1).ToArray()); break;
 			case "cancel": Manager.RequestCancelUserPromos(Done("cancel"), cmd.Skip(1).ToArray()); break;
 			case "banner":
-				BannerInfo banner = Manager.GetXPromotionBannerInfo(cmd[1] == "shop" ? BannerInfo.Position.SHOP : BannerInfo.Position.POPUP_QUIT, cmd.Length > 2 ? arg(2) : -1);
+				BannerInfo banner = Manager.GetXPromotionBannerInfo(word(1) == "shop" ? BannerInfo.Position.SHOP : BannerInfo.Position.POPUP_QUIT, cmd.Length > 2 ? arg(2) : -1);
 				Console.WriteLine(banner == null ? "banner: none" : "banner: app " + banner.app_id + " " + banner.app_name + " promo " + banner.promo_id + " " + banner.banner_img_url);
 				break;
 			case "list":
@@ -107,8 +124,8 @@ namespace Example
 				Xpromo promo = Manager.GetXpromo(arg(1));
 				Console.WriteLine("available: " + Manager.IsAvailableXPromotion(arg(1)) + (promo == null ? "" : ", same apps: [" + string.Join(",", Manager.FindXpromDataSameWith(promo.src_app_id, promo.dest_app_id).Select(x => x.id)) + "], version against " + promo.google_c_ver + ": " + Manager.CompareVersion(promo.google_c_ver)));
 				break;
-			case "contents": Console.WriteLine("contents: " + Manager.GetXPromoContents(cmd[1])); break;
-			case "text": Console.WriteLine("text: " + Manager.GetUIText(cmd[1])); break;
+			case "contents": Console.WriteLine("contents: " + Manager.GetXPromoContents(arg(1).ToString())); break;
+			case "text": Console.WriteLine("text: " + Manager.GetUIText(word(1))); break;
 			case "goto":
 				Console.WriteLine("package: " + Manager.GetPackageId(arg(1)) + ", other market: " + Manager.GetPackageId(arg(1), true));
 				Manager.GoToApp(arg(1));
@@ -119,12 +136,23 @@ namespace Example
 				PrintPopup();
 				break;
 			case "select":
-				Cells().First(cell => cell.index == arg(1)).m_Btn[0].OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
+				Button tapped = Cell(arg(1)).m_Btn[0];
+				tapped.OnPointerDown(new PointerEventData());
+				tapped.OnPointerClick(new PointerEventData());
+				break;
+			case "drag":
+				ScrollableButton dragged = (ScrollableButton)Cell(arg(1)).m_Btn[0];
+				Vector3 start = dragged.transform.position;
+				Vector3 moved = dragged.horizontal ? new Vector3(start.x + number(2), start.y, start.z) : new Vector3(start.x, start.y + number(2), start.z);
+				dragged.OnPointerDown(new PointerEventData());
+				dragged.transform.position = moved;
+				dragged.OnDrop(new PointerEventData { pointerDrag = dragged.gameObject });
+				dragged.transform.position = start;
 				break;
 			case "help": Popup.m_Btn[0].onClick.Invoke(); Console.WriteLine("help bubble: " + Popup.m_Btn[2].gameObject.activeSelf); break;
 			case "close": Popup.m_Btn[1].onClick.Invoke(); break;
 			case "scroll":
-				Popup.m_ScrollRect.onValueChanged.Invoke(new Vector2(float.Parse(cmd[1], CultureInfo.InvariantCulture), float.Parse(cmd[2], CultureInfo.InvariantCulture)));
+				Popup.m_ScrollRect.onValueChanged.Invoke(new Vector2(number(1), number(2)));
 				Console.WriteLine("covers: " + Shown(Popup.m_Img.Skip(2)));
 				break;
 			case "badge":
@@ -149,8 +177,16 @@ namespace Example
 						Console.WriteLine("user promo " + user.id + ": promo " + user.promo_id + " status " + user.status + " type " + user.type + " val " + user.val + " expired " + user.expired);
 				}
 				break;
-			default: Console.WriteLine("commands: " + COMMANDS); break;
+			default: throw new Mistake();
 			}
+		}
+
+		/// <summary>A typed command that is unknown or lacks an argument.</summary>
+		private sealed class Mistake : Exception { }
+
+		private static CellCrossPromotionInfo Cell(int index)
+		{
+			return Cells().FirstOrDefault(cell => cell.index == index) ?? throw new Mistake();
 		}
 
 		private static Request.Callback Done(string name)
@@ -184,13 +220,13 @@ namespace Example
 		}
 
 		/// <summary>A UIMono on a new, inactive object, with one child object per button, image and text; activate it once its fields are set.</summary>
-		public static T Build<T>(string name, Transform parent, string[] buttons, string[] images, string[] texts) where T : UIMono, new()
+		public static T Build<T>(string name, Transform parent, string[] buttons, string[] images, string[] texts, bool scrollable = false) where T : UIMono, new()
 		{
 			GameObject go = new GameObject(name);
 			go.SetActive(false);
 			go.transform.SetParent(parent);
 			T ui = go.AddComponent<T>();
-			ui.m_Btn = buttons.Select(child => Child<Button>(go, "BTN_" + child)).ToArray();
+			ui.m_Btn = buttons.Select(child => scrollable ? Child<ScrollableButton>(go, "BTN_" + child) : Child<Button>(go, "BTN_" + child)).ToArray();
 			ui.m_Img = images.Select(child => Child<Image>(go, "IMG_" + child)).ToArray();
 			ui.m_Txt = texts.Select(child => Child<Text>(go, "TXT_" + child)).ToArray();
 			ui.m_If = new InputField[0];
@@ -223,11 +259,16 @@ namespace Example
 				hidden.enabled = false;
 
 			popup.m_PrefabCell = Build<CellCrossPromotionInfo>("CellCrossPromotionInfo", popup.m_Rt[0], new[] { "collider" },
-				new[] { "banner", "doing", "bg", "confirm", "reward_icon" }, new[] { "confirm_label", "info", "reward_label" });
+				new[] { "banner", "doing", "bg", "confirm", "reward_icon" }, new[] { "confirm_label", "info", "reward_label" }, true);
 			popup.m_PrefabCell.gameObject.transform.sizeDelta = new Vector2(185, 225);
 			popup.m_PrefabCellEvent = Build<CellCrossPromotionInfoEvent>("CellCrossPromotionInfoEvent", popup.m_Rt[0], new[] { "collider" },
-				new[] { "banner", "bg", "doing", "text_bg", "confirm", "Event", "TimeBack", "game_icon", "reward_icon" }, new[] { "info", "event_label", "reward_label" });
+				new[] { "banner", "bg", "doing", "text_bg", "confirm", "Event", "TimeBack", "game_icon", "reward_icon" }, new[] { "info", "event_label", "reward_label" }, true);
 			popup.m_PrefabCellEvent.gameObject.transform.sizeDelta = new Vector2(370, 225);
+			foreach (ScrollableButton button in new[] { popup.m_PrefabCell.m_Btn[0], popup.m_PrefabCellEvent.m_Btn[0] })
+			{
+				button.vertical = Screen.width <= Screen.height;
+				button.horizontal = !button.vertical;
+			}
 			CellCrossPromotionInfoEvent cellEvent = popup.m_PrefabCellEvent;
 			cellEvent.event_labels = Enumerable.Range(0, (int)CellCrossPromotionInfoEvent.LabelStatus.MAX).Select(i => Child<Image>(cellEvent.gameObject, "IMG_label_" + i)).ToArray();
 			foreach (Image label in cellEvent.event_labels)

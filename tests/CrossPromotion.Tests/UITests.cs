@@ -103,21 +103,26 @@ namespace CrossPromotion.Tests
 			PopupCrossPromotion popup = Game.BuildPopup();
 			popup.SetInfo();
 			Game.RunFrames();
+			void tap(CellCrossPromotionInfo cell)
+			{
+				cell.m_Btn[0].OnPointerDown(null);
+				cell.m_Btn[0].OnPointerClick(null);
+			}
 
-			Cells(popup)[1].m_Btn[0].OnPointerClick(null);
+			tap(Cells(popup)[1]);
 			Game.RunFrames();
 			Assert.Equal(1, Manager.GetUserPromo(1).status);
 			Assert.Equal(new[] { "beta://open", "https://apps.example/beta" }, Host.Opened);
 
 			Host.Opened.Clear();
-			Cells(popup)[0].m_Btn[0].OnPointerClick(null);
+			tap(Cells(popup)[0]);
 			Game.RunFrames();
 			Assert.Equal((int)RequestType.SpOffer, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 
 			Host.Opened.Clear();
 			Manager.GetValidSpecialOffer().link_url = "https://offer.example/1";
-			Cells(popup)[0].m_Btn[0].OnPointerClick(null);
+			tap(Cells(popup)[0]);
 			Game.RunFrames();
 			Assert.Equal((int)RequestType.Expired, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "https://offer.example/1" }, Host.Opened);
@@ -127,7 +132,7 @@ namespace CrossPromotion.Tests
 			popup.SetInfo();
 			CellCrossPromotionInfo clone = Cells(popup)[1];
 			Assert.NotSame(popup.m_PrefabCell, clone);
-			clone.m_Btn[0].OnPointerClick(null);
+			tap(clone);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 		}
 
