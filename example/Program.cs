@@ -96,7 +96,7 @@ namespace Example
 			case "confirm":
 				UserPromo confirmed = Manager.GetUserPromo(arg(1));
 				if (confirmed == null)
-					Console.WriteLine("confirm: the player has no user promo " + arg(1));
+					Console.WriteLine("confirm: the player has no promotion " + arg(1));
 				else
 					Manager.SendXPromoRewardConfirmDone(confirmed);
 				break;
