@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine
@@ -453,12 +452,10 @@ namespace UnityEngine
 		public static void Save() { }
 	}
 
-	public class WWW : IDisposable
+	public class WWW
 	{
 		static readonly HttpClient client = new HttpClient();
-		readonly CancellationTokenSource cancel = new CancellationTokenSource();
 		volatile bool done;
-		public string url { get; }
 		public bool isDone { get { return done; } }
 		public string error { get; private set; }
 		public byte[] bytes { get; private set; } = Array.Empty<byte>();
@@ -468,7 +465,6 @@ namespace UnityEngine
 
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
-			this.url = url;
 			var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, url);
 			if (postData != null)
 				request.Content = new ByteArrayContent(postData);
@@ -483,7 +479,7 @@ namespace UnityEngine
 		{
 			try
 			{
-				using HttpResponseMessage response = await client.SendAsync(request, cancel.Token);
+				using HttpResponseMessage response = await client.SendAsync(request);
 				bytes = await response.Content.ReadAsByteArrayAsync();
 				if (!response.IsSuccessStatusCode)
 					error = (int)response.StatusCode + " " + response.ReasonPhrase;
@@ -494,8 +490,6 @@ namespace UnityEngine
 			}
 			done = true;
 		}
-
-		public void Dispose() { cancel.Cancel(); }
 	}
 
 	public class Texture : Object
@@ -545,8 +539,7 @@ namespace UnityEngine
 	public class Sprite : Object
 	{
 		public Texture2D texture { get; private set; }
-		public Rect rect { get; private set; }
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture, rect = rect }; }
+		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture }; }
 	}
 
 	public struct Vector2
