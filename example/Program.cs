@@ -135,11 +135,7 @@ namespace Example
 				RunFrames();
 				PrintPopup();
 				break;
-			case "select":
-				Button tapped = Cell(arg(1)).m_Btn[0];
-				tapped.OnPointerDown(new PointerEventData());
-				tapped.OnPointerClick(new PointerEventData());
-				break;
+			case "select": Tap(Cell(arg(1)).m_Btn[0]); break;
 			case "drag":
 				ScrollableButton dragged = (ScrollableButton)Cell(arg(1)).m_Btn[0];
 				Vector3 start = dragged.transform.position;
@@ -186,7 +182,7 @@ namespace Example
 
 		private static CellCrossPromotionInfo Cell(int index)
 		{
-			return Cells().FirstOrDefault(cell => cell.index == index) ?? throw new Mistake();
+			return Cells(Popup).FirstOrDefault(cell => cell.index == index) ?? throw new Mistake();
 		}
 
 		private static Request.Callback Done(string name)
@@ -194,9 +190,17 @@ namespace Example
 			return isSuccess => Console.WriteLine(name + ": " + isSuccess);
 		}
 
-		private static IEnumerable<CellCrossPromotionInfo> Cells()
+		/// <summary>The popup's shown cells, by index.</summary>
+		public static CellCrossPromotionInfo[] Cells(PopupCrossPromotion popup)
 		{
-			return Popup.m_Rt[0].Cast<RectTransform>().Select(t => t.GetComponent<CellCrossPromotionInfo>()).Where(cell => cell != null && cell.gameObject.activeSelf).OrderBy(cell => cell.index);
+			return popup.m_Rt[0].Cast<RectTransform>().Select(t => t.GetComponent<CellCrossPromotionInfo>()).Where(cell => cell != null && cell.gameObject.activeSelf).OrderBy(cell => cell.index).ToArray();
+		}
+
+		/// <summary>Presses a button and clicks it, as a tap does.</summary>
+		public static void Tap(Button button)
+		{
+			button.OnPointerDown(new PointerEventData());
+			button.OnPointerClick(new PointerEventData());
 		}
 
 		private static string Shown(IEnumerable<Graphic> graphics)
@@ -207,7 +211,7 @@ namespace Example
 		private static void PrintPopup()
 		{
 			Console.WriteLine("popup: " + Shown(Popup.m_Txt) + " " + Shown(Popup.m_Img) + " size " + Popup.m_Transform.sizeDelta);
-			foreach (CellCrossPromotionInfo cell in Cells())
+			foreach (CellCrossPromotionInfo cell in Cells(Popup))
 			{
 				string status = cell.m_Img.Any(image => image.enabled && image.name == "IMG_doing") ? "doing" : cell.m_Txt.Any(text => text.enabled && text.name == "TXT_confirm_label") ? "done" : "new";
 				Console.WriteLine("cell " + cell.index + (cell is CellCrossPromotionInfoEvent ? " (special offer)" : "") + " " + status + " at " + cell.m_Transform.anchoredPosition + ": " + Shown(cell.m_Txt) + " " + Shown(cell.m_Img));

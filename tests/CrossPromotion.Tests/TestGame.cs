@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using CrossPromotion.Server;
-using CrossPromotion.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -65,12 +63,6 @@ namespace CrossPromotion.Tests
 			call(isSuccess => result = isSuccess);
 			Example.Game.RunFrames();
 			return result;
-		}
-
-		public static CellCrossPromotionInfo[] Cells(PopupCrossPromotion popup)
-		{
-			return popup.m_Rt[0].Cast<RectTransform>().Select(t => t.GetComponent<CellCrossPromotionInfo>())
-				.Where(cell => cell.gameObject.activeSelf).OrderBy(cell => cell.index).ToArray();
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace CrossPromotion.Tests
 			popup.SetInfo();
 			Game.RunFrames();
 
-			CellCrossPromotionInfo[] cells = Cells(popup);
+			CellCrossPromotionInfo[] cells = Game.Cells(popup);
 			Assert.Equal(2, cells.Length);
 			Assert.IsType<CellCrossPromotionInfoEvent>(cells[0]);
 			Assert.Equal("+50", cells[0].m_Txt[2].text);
@@ -56,7 +56,7 @@ namespace CrossPromotion.Tests
 			Screen.width = 720;
 			Screen.height = 1280;
 			popup.SetInfo();
-			Assert.Equal(new Vector2(0, -225), Cells(popup)[1].m_Transform.anchoredPosition);
+			Assert.Equal(new Vector2(0, -225), Game.Cells(popup)[1].m_Transform.anchoredPosition);
 			Assert.Equal(new Vector2(480, 800), popup.m_Transform.sizeDelta);
 			Assert.Equal(new Vector2(146.3f, -281.6f), popup.m_Btn[0].transform.anchoredPosition);
 
@@ -79,7 +79,7 @@ namespace CrossPromotion.Tests
 			Manager.GetXpromo(1).google_chk = 1;
 			popup.SetInfo();
 
-			CellCrossPromotionInfo done = Cells(popup)[1];
+			CellCrossPromotionInfo done = Game.Cells(popup)[1];
 			Assert.Equal(1, done.index);
 			Assert.True(done.m_Txt[0].enabled);
 			Assert.False(done.m_Img[4].enabled);
@@ -103,26 +103,21 @@ namespace CrossPromotion.Tests
 			PopupCrossPromotion popup = Game.BuildPopup();
 			popup.SetInfo();
 			Game.RunFrames();
-			void tap(CellCrossPromotionInfo cell)
-			{
-				cell.m_Btn[0].OnPointerDown(null);
-				cell.m_Btn[0].OnPointerClick(null);
-			}
 
-			tap(Cells(popup)[1]);
+			Game.Tap(Game.Cells(popup)[1].m_Btn[0]);
 			Game.RunFrames();
 			Assert.Equal(1, Manager.GetUserPromo(1).status);
 			Assert.Equal(new[] { "beta://open", "https://apps.example/beta" }, Host.Opened);
 
 			Host.Opened.Clear();
-			tap(Cells(popup)[0]);
+			Game.Tap(Game.Cells(popup)[0].m_Btn[0]);
 			Game.RunFrames();
 			Assert.Equal((int)RequestType.SpOffer, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 
 			Host.Opened.Clear();
 			Manager.GetValidSpecialOffer().link_url = "https://offer.example/1";
-			tap(Cells(popup)[0]);
+			Game.Tap(Game.Cells(popup)[0].m_Btn[0]);
 			Game.RunFrames();
 			Assert.Equal((int)RequestType.Expired, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "https://offer.example/1" }, Host.Opened);
@@ -130,9 +125,9 @@ namespace CrossPromotion.Tests
 			Host.Opened.Clear();
 			Manager.GetXpromoApp(1).special_offer_enabled = 0;
 			popup.SetInfo();
-			CellCrossPromotionInfo clone = Cells(popup)[1];
+			CellCrossPromotionInfo clone = Game.Cells(popup)[1];
 			Assert.NotSame(popup.m_PrefabCell, clone);
-			tap(clone);
+			Game.Tap(clone.m_Btn[0]);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 		}
 
