@@ -363,12 +363,11 @@ namespace CrossPromotion
 							ids.Add(successes[i].promo_id);
 						}
 
-						if(null == singleton.OnSessionCallback)
-							return;
+						if(null != singleton.OnSessionCallback)
+							singleton.OnSessionCallback(ids.Count > 0);
 
-						singleton.OnSessionCallback(true);
-
-						singleton.OnShowCompletePopup(ids.ToArray());
+						if(null != singleton.OnShowCompletePopup)
+							singleton.OnShowCompletePopup(ids.ToArray());
 						
 						ids.Clear();
 						ids = null;
@@ -411,7 +410,7 @@ namespace CrossPromotion
 				}
 				else if (2 == spOffer.condition_type) // stage Clear
 				{
-					if (spOffer.condition_value < singleton._currentStage)
+					if (singleton._currentStage < spOffer.condition_value)
 						continue;
 				}
                 UserPromo user = GetUserPromo(spOffer.related_xpromo_id);
@@ -1095,7 +1094,8 @@ namespace CrossPromotion
 					ids.Add(successes[i].promo_id);
 				}
 
-				singleton.OnShowCompletePopup(ids.ToArray());
+				if (singleton.OnShowCompletePopup != null)
+					singleton.OnShowCompletePopup(ids.ToArray());
 				ids.Clear();
 				ids = null;
 			}, set.ToArray());
@@ -1206,7 +1206,7 @@ namespace CrossPromotion
 						Application.OpenURL(GetMarketUrl (appID));
 				}
 			} else
-				singleton.OpenURL_IOS(appID);
+				singleton._serverRequest.StartCoroutine(singleton.OpenURL_IOS(appID));
 		}
 
 		private static bool ExecAnotherMarketApp(int appID)
@@ -1312,12 +1312,13 @@ namespace CrossPromotion
 			return 0;
 		}
 		
-		private void OpenURL_IOS(int appID)
+		private System.Collections.IEnumerator OpenURL_IOS(int appID)
 		{
 			string exUrl = statics.app [appID].exec_url;
 			
 			float start = Time.realtimeSinceStartup;
 			Application.OpenURL (exUrl);
+			yield return new WaitForSeconds(1.0f);
 			
 			if (Time.realtimeSinceStartup - start < 5.0f)
 				Application.OpenURL (statics.app [appID].apple_url);

@@ -83,7 +83,7 @@ namespace CrossPromotion.UI
 			if(spOffer == null)
 			{
 				this[IMG.text].sprite = m_LabelSprite[0];
-                this[IMG.time_bg].enabled = this[TXT.time].enabled = this[IMG.gameIcon].enabled = false;
+                this[IMG.time_bg].enabled = this[TXT.time].enabled = this[IMG.gameIcon].enabled = _timerUpdate = false;
                 this[TXT.speech].text = Manager.GetUIText( "SPEECH_BUBBLE_NORMAL" );
 			}
 			else

@@ -227,7 +227,7 @@ namespace CrossPromotion.UI
 			{
 				CellCrossPromotionInfo.Status status = CellCrossPromotionInfo.Status.None;
 
-				// A null entry leaves its _cellList slot null.
+				// A null entry gets no cell; its slot is dropped below.
 				if(_infoList[i] == null)
 					continue;
 
@@ -263,11 +263,13 @@ namespace CrossPromotion.UI
 				desc = desc.Replace("\n\n", "\n");
 
 				CellCrossPromotionInfo clone = m_PrefabCell.index == -1 ? m_PrefabCell : (CellCrossPromotionInfo)Object.Instantiate(m_PrefabCell);
-				// The cell index equals its slot in _cellList. OnCellSelected relies on this.
+				// The cell index is offset + i, which OnCellSelected maps back into _infoList.
 				clone.SetInfo(offset + i, _infoList[i].banner_url, _infoList[i].reward_icon, desc, "+" + _infoList[i].reward_value, _infoList[i].banner_btn, status);
 				clone.OnSelected = OnCellSelected;					
 				_cellList[offset + i] = clone;
 			}
+
+			_cellList = System.Array.FindAll(_cellList, cell => cell != null);
 
 			// Only an unused prefab is hidden. A prefab that became a cell stays visible.
 			if(m_PrefabCell.index == -1) // prefab

@@ -15,6 +15,7 @@ public class ScrollableButton : Button, IPointerDownHandler, IDropHandler
     public bool horizontal = false;
     public bool vertical = false;
     private float prvPos = 0;
+    private float prvPosY = 0;
 
     private Transform _rT;
 
@@ -22,6 +23,7 @@ public class ScrollableButton : Button, IPointerDownHandler, IDropHandler
     
     public override void OnPointerDown(PointerEventData eventData)
     {
+        base.OnPointerDown(eventData);
         invoked = false;
 
         if (_rT == null)
@@ -32,7 +34,7 @@ public class ScrollableButton : Button, IPointerDownHandler, IDropHandler
         if (horizontal) prvPos = _rT.position.x;
 
         // check for "vertical"
-        if (vertical)  prvPos = _rT.position.y;
+        if (vertical)  prvPosY = _rT.position.y;
     }
 
     public void OnDrop(PointerEventData data) 
@@ -48,11 +50,11 @@ public class ScrollableButton : Button, IPointerDownHandler, IDropHandler
 		// treat it as a click unless the button was dragged too far
         if (horizontal && Mathf.Abs(_rT.position.x - prvPos) < distance)
 		{
-            onClick.Invoke();
+            base.OnPointerClick(data);
 		}
-        else if (vertical && Mathf.Abs(_rT.position.y - prvPos) < distance)
+        else if (vertical && Mathf.Abs(_rT.position.y - prvPosY) < distance)
 		{
-            onClick.Invoke();
+            base.OnPointerClick(data);
         }
     }
 
@@ -63,7 +65,7 @@ public class ScrollableButton : Button, IPointerDownHandler, IDropHandler
 
 		invoked = true;
 
-		onClick.Invoke();
+		base.OnPointerClick(eventData);
 		Debug.Log("OnPointerClick");
 	}
 }

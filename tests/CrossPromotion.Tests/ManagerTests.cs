@@ -58,6 +58,12 @@ namespace CrossPromotion.Tests
 			Assert.Equal(2, Manager.GetUserPromo(1).status);
 
 			StartApp(1, player);
+			Manager.AddListener_SessionCallback(null);
+			Manager.StartSession();
+			Frames();
+			Assert.Equal(new[] { 1 }, Completed.Single());
+
+			StartApp(1, player);
 			Manager.StartSession();
 			Frames();
 			Assert.Equal(new[] { true }, Sessions);
@@ -148,6 +154,12 @@ namespace CrossPromotion.Tests
 			Assert.True(Manager.IsSpecialOfferEnabled());
 			Assert.Equal(1, Manager.GetValidSpecialOffer().id);
 			Assert.NotNull(Manager.GetSpecialOfferStatic(4));
+			SpecialOffer offer = Manager.GetValidSpecialOffer();
+			offer.condition_type = 2;
+			offer.condition_value = 3;
+			Assert.Null(Manager.GetValidSpecialOffer());
+			Manager.SendStageClearEvent(4);
+			Assert.Same(offer, Manager.GetValidSpecialOffer());
 
 			Application.platform = RuntimePlatform.IPhonePlayer;
 			Assert.Null(Manager.GetValidSpecialOffer());
@@ -169,8 +181,14 @@ namespace CrossPromotion.Tests
 
 			Call(done => Manager.RequestUserPromo(done, "1", RequestType.Normal, Path.Auto));
 			StartApp(2, player);
+			Manager.AddListener_ShowCompletePopup(null);
+			System.IO.TextWriter stderr = System.Console.Error;
+			System.IO.StringWriter log = new System.IO.StringWriter();
+			System.Console.SetError(log);
 			Manager.StartSession();
 			Frames();
+			System.Console.SetError(stderr);
+			Assert.DoesNotContain("NullReferenceException", log.ToString());
 			StartApp(1, player);
 			Assert.False(Manager.IsAvailableXPromotion(1));
 			Assert.True(Manager.IsAvailableXPromotion(2));

@@ -59,6 +59,13 @@ namespace CrossPromotion.Tests
 			button.OnDrop(drag);
 			button.OnPointerClick(drag);
 			Assert.Equal(2, clicks);
+
+			button.vertical = true;
+			button.transform.position = new Vector3(0, 100, 0);
+			button.OnPointerDown(drag);
+			button.transform.position = new Vector3(100, 200, 0);
+			button.OnDrop(drag);
+			Assert.Equal(2, clicks);
 		}
 	}
 }

@@ -68,6 +68,19 @@ namespace CrossPromotion.Tests
 			popup.OnClose = () => closed = true;
 			popup.m_Btn[1].onClick.Invoke();
 			Assert.True(closed);
+
+			// The order names promotion 7, which the statics don't hold: the list gets a null entry.
+			StartApp(1, NewPlayer());
+			Manager.GetXpromo(1).id = 7;
+			Manager.GetXpromoOrderList()[0].xpromo_id_order = "7";
+			popup.SetInfo();
+			Screen.width = 720;
+			Screen.height = 1280;
+			popup.SetInfo();
+			Assert.IsType<CellCrossPromotionInfoEvent>(Assert.Single(Game.Cells(popup)));
+			closed = false;
+			popup.m_Btn[1].onClick.Invoke();
+			Assert.True(closed);
 		}
 
 		[Fact]
@@ -106,12 +119,14 @@ namespace CrossPromotion.Tests
 
 			Game.Tap(Game.Cells(popup)[1].m_Btn[0]);
 			Game.RunFrames();
+			Host.RunFrame(1.1f);
 			Assert.Equal(1, Manager.GetUserPromo(1).status);
 			Assert.Equal(new[] { "beta://open", "https://apps.example/beta" }, Host.Opened);
 
 			Host.Opened.Clear();
 			Game.Tap(Game.Cells(popup)[0].m_Btn[0]);
 			Game.RunFrames();
+			Host.RunFrame(1.1f);
 			Assert.Equal((int)RequestType.SpOffer, Manager.GetUserPromo(4).type);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 
@@ -128,6 +143,7 @@ namespace CrossPromotion.Tests
 			CellCrossPromotionInfo clone = Game.Cells(popup)[1];
 			Assert.NotSame(popup.m_PrefabCell, clone);
 			Game.Tap(clone.m_Btn[0]);
+			Host.RunFrame(1.1f);
 			Assert.Equal(new[] { "gamma://open", "https://apps.example/gamma" }, Host.Opened);
 		}
 
@@ -199,6 +215,8 @@ namespace CrossPromotion.Tests
 			Manager.GoToApp(2);
 			Application.platform = RuntimePlatform.WindowsEditor;
 			Manager.GoToApp(2);
+			Assert.DoesNotContain("https://apps.example/beta", Host.Opened);
+			Host.RunFrame(1.1f);
 			Assert.Equal(new[] { "com.example.beta", "com.example.beta.onestore", "https://play.example/beta", "beta://open", "https://apps.example/beta" }, Host.Opened);
 
 			StartApp(1, NewPlayer(), platform: RuntimePlatform.Android);
