@@ -399,9 +399,6 @@ namespace CrossPromotion.UI
 			{
 				for(int i = 1; i < _cellList.Length; i++)
 				{
-					if(_cellList[i] == null)
-						continue;
-
 					_cellList[i].m_Transform.SetParent(this[RT.container]);
 					_cellList[i].m_Transform.localScale = Vector3.one;
 					_cellList[i].m_Transform.anchoredPosition = new Vector2(_cellList[i - 1].m_Transform.anchoredPosition.x + _cellList[i - 1].m_Transform.sizeDelta.x, 0);
