@@ -672,13 +672,13 @@ namespace CrossPromotion
 
             if (validSpecialOffer != null && validSpecialOffer.related_xpromo_id == promoId)
             {
-                foreach (Banner banner2 in singleton.statics.banner.Values)
+                foreach (Banner banner in singleton.statics.banner.Values)
                 {
-                    if (banner2.sp_offer_id == validSpecialOffer.id)
+                    if (banner.sp_offer_id == validSpecialOffer.id)
                     {
-                        if ((int)position == banner2.position)
+                        if ((int)position == banner.position)
                         {
-                            banner_img_url = banner2.url;
+                            banner_img_url = banner.url;
                         }
                     }
                 }
@@ -843,13 +843,13 @@ namespace CrossPromotion
 			}
 			
 			//NoUserPromo-NoInstall Case
-            foreach (Xpromo xpromo2 in singleton.statics.xpromo.Values)
+            foreach (Xpromo xpromo in singleton.statics.xpromo.Values)
             {
-                if (xpromo2.dest_app_id != appId) continue;
-				if (xpromo2.src_app_id != singleton._appId) continue;
+                if (xpromo.dest_app_id != appId) continue;
+				if (xpromo.src_app_id != singleton._appId) continue;
 				
-				if (xpromo2.rqre_key == RequiredKey.install.ToString())
-					return xpromo2;
+				if (xpromo.rqre_key == RequiredKey.install.ToString())
+					return xpromo;
 			}
 			
 			return null;
@@ -1064,22 +1064,22 @@ namespace CrossPromotion
 				if (GetXpromo(user.promo_id).dest_app_id == singleton._appId)
 					set.Add(user.id);
 			}
-            foreach (UserPromo user2 in singleton.userPromoSetByType[Type.STAGE_CLEAR].Values)
+            foreach (UserPromo user in singleton.userPromoSetByType[Type.STAGE_CLEAR].Values)
             {
-                if (user2.status == USER_PROMO_COMPLETE_SUCCESS_STATUS)
+                if (user.status == USER_PROMO_COMPLETE_SUCCESS_STATUS)
 					continue;
 				
-				if (GetXpromo(user2.promo_id).dest_app_id == singleton._appId)
-					set.Add(user2.id);
+				if (GetXpromo(user.promo_id).dest_app_id == singleton._appId)
+					set.Add(user.id);
 			}
 			//auto play xpromo
-            foreach (UserPromo user3 in singleton.userPromoSetByType[Type.STAGE_PLAY].Values)
+            foreach (UserPromo user in singleton.userPromoSetByType[Type.STAGE_PLAY].Values)
             {
-                if (user3.status == USER_PROMO_COMPLETE_SUCCESS_STATUS)
+                if (user.status == USER_PROMO_COMPLETE_SUCCESS_STATUS)
 					continue;
 				
-				if (GetXpromo(user3.promo_id).dest_app_id == singleton._appId)
-					set.Add(user3.id);
+				if (GetXpromo(user.promo_id).dest_app_id == singleton._appId)
+					set.Add(user.id);
 			}
 			
 			if (set.Count == 0) return false;
