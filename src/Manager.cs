@@ -618,7 +618,7 @@ namespace CrossPromotion
 					}
 
 					isExpireSet = singleton.statics.xpromo [xpromoId].expire_day > 0;
-					if (isExpireSet && singleton.CheckExpried(user.expired)) {
+					if (isExpireSet && singleton.CheckExpired(user.expired)) {
 						continue;
 					}
 					
@@ -738,7 +738,7 @@ namespace CrossPromotion
 			}
 		}
 		
-		private bool CheckExpried(string dateStringLocal)
+		private bool CheckExpired(string dateStringLocal)
 		{
 			if (Util.IsNullOrEmpty (dateStringLocal))
 				return false;
@@ -1126,21 +1126,19 @@ namespace CrossPromotion
 
 		public static string GetXPromoContents(string promoId)
 		{
-			bool promoVersion = false;
+			bool isDestApp = singleton.statics.xpromo[Util.IntValue(promoId)].dest_app_id == singleton._appId;
 			
-			promoVersion = singleton.statics.xpromo[Util.IntValue(promoId)].dest_app_id == singleton._appId;
-			
-			string packageId = promoVersion ? singleton.statics.xpromo[Util.IntValue(promoId)].src_app_id.ToString() : singleton.statics.xpromo[Util.IntValue(promoId)].dest_app_id.ToString();
-			string targetAppName = singleton.statics.app[Util.IntValue(packageId)].name;
+			string targetAppId = isDestApp ? singleton.statics.xpromo[Util.IntValue(promoId)].src_app_id.ToString() : singleton.statics.xpromo[Util.IntValue(promoId)].dest_app_id.ToString();
+			string targetAppName = singleton.statics.app[Util.IntValue(targetAppId)].name;
 			string rewardTextKey = string.Format("XP_REWARD_NAME_{0}_{1}", targetAppName.ToUpper(), singleton.statics.xpromo[Util.IntValue(promoId)].reward_key.ToUpper());
 			
-			if (!promoVersion) {
+			if (!isDestApp) {
 				rewardTextKey = string.Format("XP_REWARD_NAME_{0}_{1}", singleton.statics.app[singleton._appId].name.ToUpper(), singleton.statics.xpromo[Util.IntValue(promoId)].reward_key.ToUpper());
 			}
 			
 			int rewardValue = Util.IntValue(singleton.statics.xpromo[Util.IntValue(promoId)].reward_value);
 			
-			string description = promoVersion ? singleton.statics.xpromo[Util.IntValue(promoId)].dest_description_2 : singleton.statics.xpromo[Util.IntValue(promoId)].src_description_2;
+			string description = isDestApp ? singleton.statics.xpromo[Util.IntValue(promoId)].dest_description_2 : singleton.statics.xpromo[Util.IntValue(promoId)].src_description_2;
 			
 			description = GetUIText(description);
 			
@@ -1148,7 +1146,7 @@ namespace CrossPromotion
 			if (spOffer != null)
 			{
 				rewardTextKey = string.Format("XP_REWARD_NAME_{0}_{1}", targetAppName.ToUpper(), spOffer.reward_key.ToUpper());
-				if (!promoVersion) {
+				if (!isDestApp) {
 					rewardTextKey = string.Format("XP_REWARD_NAME_{0}_{1}", singleton.statics.app[singleton._appId].name.ToUpper(), spOffer.reward_key.ToUpper());
 				}
 				if (Util.IsNullOrEmpty(spOffer.reward_item_ids) == false)
@@ -1333,7 +1331,7 @@ namespace CrossPromotion
 		
 		private const string KEY_DATA = "data";
 		private const string KEY_STM = "_stm";
-		private const string KEY_XPROMOL_SET = "xpromo_set";
+		private const string KEY_XPROMO_SET = "xpromo_set";
 		
 		public bool ParseServerResponse(JSONClass jc)
 		{
@@ -1351,8 +1349,8 @@ namespace CrossPromotion
 				return true;
 
 			statics.Parse(jc[KEY_DATA] as JSONClass, true);
-			if (jc[KEY_DATA].ContainsKey(KEY_XPROMOL_SET))
-				return model.Parse(jc[KEY_DATA][KEY_XPROMOL_SET] as JSONClass);
+			if (jc[KEY_DATA].ContainsKey(KEY_XPROMO_SET))
+				return model.Parse(jc[KEY_DATA][KEY_XPROMO_SET] as JSONClass);
 
 			return true;
 		}
@@ -1607,7 +1605,7 @@ namespace CrossPromotion
 				if (userPromo.status != USER_PROMO_COMPLETE_SUCCESS_STATUS)
 					continue;
 
-				if (CheckExpried(userPromo.expired))
+				if (CheckExpired(userPromo.expired))
 					continue;
 
 				if (model.userPromoSet.ContainsKey(userPromo.id) && Util.IntValue(model.userPromoSet[userPromo.id].val) == 999)
@@ -1626,7 +1624,7 @@ namespace CrossPromotion
 					continue;
 				}
 				
-				if (_showPromoReward.Contains(userPromo.id))
+				if (_showedPromoIds.Contains(userPromo.id))
 					continue;
 				
 				successes.Add(userPromo);
@@ -1714,15 +1712,15 @@ namespace CrossPromotion
 		#region SuccessPromoReward
 
 		private const string KEY_ShowedPromoList = "ShowedPromoList";
-		private List<string> _showPromoReward = null;
+		private List<string> _showedPromoIds = null;
 		// user_promo_ids
 		
 		private void LoadShowedPromoList()
 		{
-			if (_showPromoReward != null)
+			if (_showedPromoIds != null)
 				return;
 			
-			_showPromoReward = new List<string>();
+			_showedPromoIds = new List<string>();
 			
 			JSONArray ja = JSONClass.Parse(PlayerPrefs.GetString(KEY_ShowedPromoList)) as JSONArray;
 			if (null == (JSONNode)ja || 0 == ja.Count)
@@ -1733,7 +1731,7 @@ namespace CrossPromotion
 			{
 				for (int i = 0; i < ja.Count; ++i)
 				{
-					_showPromoReward.Add((string)ja[i]);
+					_showedPromoIds.Add((string)ja[i]);
 				}
 			}
 		}
@@ -1741,14 +1739,14 @@ namespace CrossPromotion
 		private StringBuilder _promoSB = new StringBuilder();
 		private void RegistShowedPromo(string usrPromoId)
 		{
-			_showPromoReward.Add(usrPromoId);
+			_showedPromoIds.Add(usrPromoId);
 
 			_promoSB.Length = 0;
-			for(int i=0; i<_showPromoReward.Count; ++i)
+			for(int i=0; i<_showedPromoIds.Count; ++i)
 			{
 				if(0 < i)
 					_promoSB.Append(",");
-				_promoSB.Append(_showPromoReward[i]);
+				_promoSB.Append(_showedPromoIds[i]);
 			}
 			
 			PlayerPrefs.SetString(KEY_ShowedPromoList, "["+_promoSB.ToString()+"]");
