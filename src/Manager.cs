@@ -1335,7 +1335,7 @@ namespace CrossPromotion
 		
 		public bool ParseServerResponse(JSONClass jc)
 		{
-			if (null == (JSONNode)jc)
+			if (null == jc)
 			{
 				return false;
 			}
@@ -1723,7 +1723,7 @@ namespace CrossPromotion
 			_showedPromoIds = new List<string>();
 			
 			JSONArray ja = JSONClass.Parse(PlayerPrefs.GetString(KEY_ShowedPromoList)) as JSONArray;
-			if (null == (JSONNode)ja || 0 == ja.Count)
+			if (null == ja || 0 == ja.Count)
 			{
 				PlayerPrefs.DeleteKey(KEY_ShowedPromoList);
 			}
@@ -1731,7 +1731,7 @@ namespace CrossPromotion
 			{
 				for (int i = 0; i < ja.Count; ++i)
 				{
-					_showedPromoIds.Add((string)ja[i]);
+					_showedPromoIds.Add(ja[i]);
 				}
 			}
 		}

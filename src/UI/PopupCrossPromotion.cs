@@ -195,7 +195,7 @@ namespace CrossPromotion.UI
 			string[] arrayReward = null;
 			if(_spOffer != null)
 			{
-				CellCrossPromotionInfoEvent clone = m_PrefabCellEvent.index == -1 ? m_PrefabCellEvent : (CellCrossPromotionInfoEvent)Object.Instantiate(m_PrefabCellEvent);
+				CellCrossPromotionInfoEvent clone = m_PrefabCellEvent.index == -1 ? m_PrefabCellEvent : Object.Instantiate(m_PrefabCellEvent);
 
 				up = Manager.GetUserPromo(_spOffer.related_xpromo_id);
 
@@ -262,7 +262,7 @@ namespace CrossPromotion.UI
 				desc = desc.Replace("\\n", "\n");
 				desc = desc.Replace("\n\n", "\n");
 
-				CellCrossPromotionInfo clone = m_PrefabCell.index == -1 ? m_PrefabCell : (CellCrossPromotionInfo)Object.Instantiate(m_PrefabCell);
+				CellCrossPromotionInfo clone = m_PrefabCell.index == -1 ? m_PrefabCell : Object.Instantiate(m_PrefabCell);
 				// The cell index is offset + i, which OnCellSelected maps back into _infoList.
 				clone.SetInfo(offset + i, _infoList[i].banner_url, _infoList[i].reward_icon, desc, "+" + _infoList[i].reward_value, _infoList[i].banner_btn, status);
 				clone.OnSelected = OnCellSelected;					
