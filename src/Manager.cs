@@ -272,7 +272,7 @@ namespace CrossPromotion
 		{
 			UserPromo user = GetUserPromo(promoId);
 			if (user == null) return null;
-			if (user.type != 3 && user.type != 4) return null;
+			if (user.type != (int)RequestType.SpOffer && user.type != (int)RequestType.Expired) return null;
 			for (int i = 0; i < singleton.statics.special_offer.Count; ++i)
 			{
 				if (singleton.statics.special_offer[i].related_xpromo_id == promoId)
@@ -400,15 +400,15 @@ namespace CrossPromotion
 					continue;
 
                 // check condition
-                if (1 == spOffer.condition_type) // onePromotionSuccess
+                if (XPROMO_DONE == spOffer.condition_type) // onePromotionSuccess
 				{
 					int condition = spOffer.condition_value;
 					if (!singleton.model.userPromoSetByXPromoID.ContainsKey(condition))
 						continue;
-					if (singleton.model.userPromoSetByXPromoID[condition].status != 2)
+					if (singleton.model.userPromoSetByXPromoID[condition].status != USER_PROMO_COMPLETE_SUCCESS_STATUS)
 						continue;
 				}
-				else if (2 == spOffer.condition_type) // stage Clear
+				else if (STAGE_CLEAR == spOffer.condition_type) // stage Clear
 				{
 					if (singleton._currentStage < spOffer.condition_value)
 						continue;

@@ -82,7 +82,7 @@ namespace CrossPromotion.UI
 			OnButtonClicked = onButtonClicked;
 			if(spOffer == null)
 			{
-				this[IMG.text].sprite = m_LabelSprite[0];
+				this[IMG.text].sprite = m_LabelSprite[(int)LabelStatus.Normal];
                 this[IMG.time_bg].enabled = this[TXT.time].enabled = this[IMG.gameIcon].enabled = _timerUpdate = false;
                 this[TXT.speech].text = Manager.GetUIText( "SPEECH_BUBBLE_NORMAL" );
 			}

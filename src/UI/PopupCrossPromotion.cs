@@ -409,7 +409,7 @@ namespace CrossPromotion.UI
 				m_ScrollRect.horizontal = true;
 				m_ScrollRect.vertical = false;
 
-				this[RT.container].anchoredPosition = new Vector2(0,0);
+				this[RT.container].anchoredPosition = Vector2.zero;
 
 				this[IMG.Cover_L].enabled = false;
 				this[IMG.Cover_R].enabled = true;
@@ -442,7 +442,7 @@ namespace CrossPromotion.UI
 				m_ScrollRect.horizontal = false;
 				m_ScrollRect.vertical = true;
 
-				this[RT.container].anchoredPosition = new Vector2(0,0);
+				this[RT.container].anchoredPosition = Vector2.zero;
 
 				this[IMG.Cover_T].enabled = false;
 				this[IMG.Cover_B].enabled = true;
