@@ -438,7 +438,7 @@ namespace CrossPromotion
 			
 			List<XpromoOrder> orderList = GetXpromoOrderList();
 			
-			List<Xpromo> tempXpList = new List<Xpromo>();
+			List<Xpromo> emptyXpromoList = new List<Xpromo>();
 			Xpromo spOffer_Xpromo = GetXpromo(spOfferXPromoId);
 			
 			for(int i = 0; i < orderList.Count; ++i)
@@ -466,10 +466,10 @@ namespace CrossPromotion
                     {
                         if (spOffer_Xpromo == null || info.app_id != spOffer_Xpromo.dest_app_id)
                         {
-                            Xpromo temp = GetEmptyPromotion(info.app_id);
-                            if (temp != null)
+                            Xpromo emptyXpromo = GetEmptyPromotion(info.app_id);
+                            if (emptyXpromo != null)
                             {
-                                tempXpList.Add(temp);
+                                emptyXpromoList.Add(emptyXpromo);
                             }
                             else
                             {
@@ -480,7 +480,7 @@ namespace CrossPromotion
 				}
 			}
 			
-			validXPromoList.AddRange(tempXpList);
+			validXPromoList.AddRange(emptyXpromoList);
 			return validXPromoList.ToArray(); 
 		}
 

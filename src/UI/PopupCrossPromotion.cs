@@ -452,7 +452,7 @@ namespace CrossPromotion.UI
 		/// <summary>
 		/// Portrait only. It sets the popup to 480x800 and places the direct children whose names
 		/// match the table. Children that are not listed are untouched, and a repeated name would
-		/// make dc.Add throw.
+		/// make layoutByName.Add throw.
 		/// </summary>
 		private void SetObjectPosition()
 		{
@@ -463,30 +463,30 @@ namespace CrossPromotion.UI
 			
 			m_Transform.sizeDelta = new Vector2(480,800);
 			
-			JSONArray tempArray = JSON.Parse("[ {\"name\":\"IMG_wood_pattern_1\", \"x\":\"-5\", \"y\":\"119\", \"w\":\"412\", \"h\":\"364\"}, {\"name\":\"IMG_wood_pattern_2\", \"x\":\"-5\", \"y\":\"-142\", \"w\":\"412\", \"h\":\"364\"}, {\"name\":\"bg_frame\", \"x\":\"-5\", \"y\":\"-10\", \"w\":\"425\", \"h\":\"650\"}, {\"name\":\"title\", \"x\":\"2\", \"y\":\"296\", \"w\":\"85.5\", \"h\":\"301.5\"}, {\"name\":\"brown_bg_round\", \"x\":\"-3\", \"y\":\"-280\", \"w\":\"385\", \"h\":\"40\"}, {\"name\":\"ico_!\", \"x\":\"-178.1\", \"y\":\"-281.3\", \"w\":\"17.5\", \"h\":\"19\"}, {\"name\":\"BTN_help\", \"x\":\"146.3\", \"y\":\"-281.6\", \"w\":\"65.5\", \"h\":\"31.5\"}, {\"name\":\"BTN_close\", \"x\":\"205\", \"y\":\"302\", \"w\":\"50\", \"h\":\"53\"}, {\"name\":\"SR_brown_bg\", \"x\":\"-5\", \"y\":\"8\", \"w\":\"380\", \"h\":\"490\"}, {\"name\":\"TXT_help_label\", \"x\":\"-32.6\", \"y\":\"-281\", \"w\":\"258\", \"h\":\"35\"}, {\"name\":\"BTN_helpClose\", \"x\":\"-5\", \"y\":\"-185\", \"w\":\"395\", \"h\":\"160\"} ]") as JSONArray;
+			JSONArray layouts = JSON.Parse("[ {\"name\":\"IMG_wood_pattern_1\", \"x\":\"-5\", \"y\":\"119\", \"w\":\"412\", \"h\":\"364\"}, {\"name\":\"IMG_wood_pattern_2\", \"x\":\"-5\", \"y\":\"-142\", \"w\":\"412\", \"h\":\"364\"}, {\"name\":\"bg_frame\", \"x\":\"-5\", \"y\":\"-10\", \"w\":\"425\", \"h\":\"650\"}, {\"name\":\"title\", \"x\":\"2\", \"y\":\"296\", \"w\":\"85.5\", \"h\":\"301.5\"}, {\"name\":\"brown_bg_round\", \"x\":\"-3\", \"y\":\"-280\", \"w\":\"385\", \"h\":\"40\"}, {\"name\":\"ico_!\", \"x\":\"-178.1\", \"y\":\"-281.3\", \"w\":\"17.5\", \"h\":\"19\"}, {\"name\":\"BTN_help\", \"x\":\"146.3\", \"y\":\"-281.6\", \"w\":\"65.5\", \"h\":\"31.5\"}, {\"name\":\"BTN_close\", \"x\":\"205\", \"y\":\"302\", \"w\":\"50\", \"h\":\"53\"}, {\"name\":\"SR_brown_bg\", \"x\":\"-5\", \"y\":\"8\", \"w\":\"380\", \"h\":\"490\"}, {\"name\":\"TXT_help_label\", \"x\":\"-32.6\", \"y\":\"-281\", \"w\":\"258\", \"h\":\"35\"}, {\"name\":\"BTN_helpClose\", \"x\":\"-5\", \"y\":\"-185\", \"w\":\"395\", \"h\":\"160\"} ]") as JSONArray;
 			
-			Dictionary<string, JSONClass> dc = new Dictionary<string, JSONClass>();
-			JSONClass temp = null;
-			for(int i = 0; i < tempArray.Count; i++)
+			Dictionary<string, JSONClass> layoutByName = new Dictionary<string, JSONClass>();
+			JSONClass layout = null;
+			for(int i = 0; i < layouts.Count; i++)
 			{
-				temp = tempArray[i] as JSONClass;
-				dc.Add(temp["name"].Value, temp);
+				layout = layouts[i] as JSONClass;
+				layoutByName.Add(layout["name"].Value, layout);
 			}
 			
-			foreach(RectTransform icon in m_Transform)
+			foreach(RectTransform child in m_Transform)
 			{
-				if( !dc.ContainsKey(icon.name))
+				if( !layoutByName.ContainsKey(child.name))
 					continue;
 				
-				temp = dc[icon.name];
+				layout = layoutByName[child.name];
 				
-				icon.anchoredPosition = new Vector2(temp["x"].AsFloat, temp["y"].AsFloat);
-				icon.sizeDelta = new Vector2(temp["w"].AsFloat, temp["h"].AsFloat);
+				child.anchoredPosition = new Vector2(layout["x"].AsFloat, layout["y"].AsFloat);
+				child.sizeDelta = new Vector2(layout["w"].AsFloat, layout["h"].AsFloat);
 			}
 			
-			dc.Clear();
-			dc = null;
-			tempArray = null;
+			layoutByName.Clear();
+			layoutByName = null;
+			layouts = null;
     	}
 
 		/// <summary>
