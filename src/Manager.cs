@@ -901,9 +901,6 @@ namespace CrossPromotion
 		
 		private bool ApplyXPromoValue(Type type, int value)
 		{
-			if (model == null) {
-				return false;
-			}
 			if (model == null || model.userPromoSet == null)
 			{
 				return false;
