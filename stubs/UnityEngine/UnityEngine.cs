@@ -39,7 +39,7 @@ namespace UnityEngine
 		{
 			for (Type t = src.GetType(); t != typeof(Object); t = t.BaseType)
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+					if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
 						f.SetValue(dst, Remap(f.GetValue(src), map));
 		}
 
@@ -55,14 +55,6 @@ namespace UnityEngine
 				for (int i = 0; i < na.Length; i++)
 					na.SetValue(Remap(na.GetValue(i), map), i);
 				return na;
-			}
-			Type t = v?.GetType();
-			if (t != null && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && typeof(Object).IsAssignableFrom(t.GetGenericArguments()[0]))
-			{
-				var nl = (IList)Activator.CreateInstance(t);
-				foreach (object x in (IList)v)
-					nl.Add(Remap(x, map));
-				return nl;
 			}
 			return v;
 		}
@@ -290,7 +282,7 @@ namespace UnityEngine
 		internal static readonly List<Coroutine> running = new List<Coroutine>();
 		internal readonly MonoBehaviour owner;
 		internal readonly string name;
-		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+		readonly IEnumerator routine;
 		internal object wait;
 		float until;
 		internal bool done;
@@ -299,7 +291,7 @@ namespace UnityEngine
 		{
 			this.owner = owner;
 			this.name = name;
-			stack.Push(routine);
+			this.routine = routine;
 			running.Add(this);
 			Step();
 		}
@@ -312,43 +304,29 @@ namespace UnityEngine
 			{
 				if (wait is WaitForSeconds) return Time.time >= until;
 				if (wait is WWW w) return w.isDone;
-				if (wait is Coroutine c) return c.done;
 				return true;
 			}
 		}
 
 		internal void Step()
 		{
-			while (!done)
+			try
 			{
-				object y;
-				try
+				if (!routine.MoveNext())
 				{
-					if (!stack.Peek().MoveNext())
-					{
-						stack.Pop();
-						if (stack.Count == 0)
-							Finish();
-						continue;
-					}
-					y = stack.Peek().Current;
-				}
-				catch (Exception e)
-				{
-					Debug.LogError(e);
 					Finish();
 					return;
 				}
-				if (y is IEnumerator nested)
-				{
-					stack.Push(nested);
-					continue;
-				}
-				wait = y;
-				if (y is WaitForSeconds s)
-					until = Time.time + s.seconds;
+			}
+			catch (Exception e)
+			{
+				Debug.LogError(e);
+				Finish();
 				return;
 			}
+			wait = routine.Current;
+			if (wait is WaitForSeconds s)
+				until = Time.time + s.seconds;
 		}
 
 		void Finish()
@@ -411,7 +389,6 @@ namespace UnityEngine
 	public static class Random
 	{
 		public static int Range(int minInclusive, int maxExclusive) { return maxExclusive <= minInclusive ? minInclusive : System.Random.Shared.Next(minInclusive, maxExclusive); }
-		public static float Range(float min, float max) { return min + (float)System.Random.Shared.NextDouble() * (max - min); }
 	}
 
 	public static class Mathf
@@ -547,7 +524,6 @@ namespace UnityEngine
 		public float x, y;
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero { get { return new Vector2(0, 0); } }
-		public static Vector2 one { get { return new Vector2(1, 1); } }
 		public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0); }
 		public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
 		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1})", x, y); }
@@ -557,8 +533,6 @@ namespace UnityEngine
 	{
 		public float x, y, z;
 		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public Vector3(float x, float y) : this(x, y, 0) { }
-		public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
 		public static Vector3 one { get { return new Vector3(1, 1, 1); } }
 		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1})", x, y, z); }
 	}
