@@ -38,6 +38,7 @@ namespace CrossPromotion
 		}
 
 		private Dictionary<string, PoolEntry> _pool = new Dictionary<string, PoolEntry>();
+		private Dictionary<string, Callback> _downloading = new Dictionary<string, Callback>();
 		private string _cacheDirectory;
 		private string _cacheFilePrefix = "";
 		private string _cacheFileExtension = ".png";
@@ -78,7 +79,13 @@ namespace CrossPromotion
 				}
 			}
 
-			StartCoroutine(Co_Download(url, callback, useCache));
+			if (_downloading.ContainsKey(url))
+			{
+				_downloading[url] += callback;
+				return;
+			}
+			_downloading.Add(url, callback);
+			StartCoroutine(Co_Download(url, useCache));
 		}
 
 		public void ReturnToPool(string url)
@@ -94,24 +101,27 @@ namespace CrossPromotion
 			Destroy(entry.texture);
 		}
 
-		private IEnumerator Co_Download(string url, Callback callback, bool useCache)
+		private IEnumerator Co_Download(string url, bool useCache)
 		{
 			WWW www = new WWW(url);
 			yield return www;
+			Callback callbacks = _downloading[url];
+			_downloading.Remove(url);
 
 			Texture2D tex = new Texture2D(2, 2);
 			if (www.error != null || !tex.LoadImage(www.bytes))
 			{
 				Debug.LogError("[UrlImageLoader] " + url + ": " + (www.error ?? "not an image"));
-				callback(url, null);
+				callbacks(url, null);
 				yield break;
 			}
 
 			if (useCache)
 				WriteCache(url, www.bytes);
 
-			if (!TakeFromPool(url, callback))
-				Give(url, tex, callback);
+			foreach (Callback callback in callbacks.GetInvocationList())
+				if (!TakeFromPool(url, callback))
+					Give(url, tex, callback);
 		}
 
 		private bool TakeFromPool(string url, Callback callback)
