@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using CrossPromotion.Server;
 using CrossPromotion.Static;
+using Example;
 using Xunit;
 using static CrossPromotion.Tests.TestGame;
 
@@ -9,11 +10,6 @@ namespace CrossPromotion.Tests
 {
 	public class ManagerTests
 	{
-		private static void Frames()
-		{
-			Example.Game.RunFrames();
-		}
-
 		[Fact]
 		public void InitLoadsStaticsAndPromosOrFailsWithoutServer()
 		{
@@ -52,7 +48,7 @@ namespace CrossPromotion.Tests
 
 			StartApp(2, player);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			Assert.Equal(new[] { false }, Sessions);
 			Assert.Equal(new[] { 1 }, Completed.Single());
 			Assert.Equal(2, Manager.GetUserPromo(1).status);
@@ -60,25 +56,25 @@ namespace CrossPromotion.Tests
 			StartApp(1, player);
 			Manager.AddListener_SessionCallback(null);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			Assert.Equal(new[] { 1 }, Completed.Single());
 
 			StartApp(1, player);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			Assert.Equal(new[] { true }, Sessions);
 			Assert.Equal(new[] { 1 }, Completed.Single());
 
 			StartApp(1, player, keepPrefs: true);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			Assert.Empty(Completed.Single());
 
 			Manager.SendXPromoRewardConfirmDone(Manager.GetUserPromo(1));
-			Frames();
+			Game.RunFrames();
 			StartApp(1, player);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			Assert.Equal("999", Manager.GetUserPromo(1).val);
 			Assert.Empty(Completed.Single());
 		}
@@ -93,14 +89,14 @@ namespace CrossPromotion.Tests
 			StartApp(2, player);
 			Assert.False(Manager.SendStageClearEvent(4));
 			Assert.False(Manager.SendStagePlayEvent(2));
-			Frames();
+			Game.RunFrames();
 			StartApp(2, player);
 			Assert.Equal("2", Manager.GetUserPromo(3).val);
 
 			Assert.True(Manager.SendStagePlayEvent(1));
 			Assert.True(Manager.SendStageClearEvent(5));
 			Assert.True(Manager.SendToServerCompleteXPromo());
-			Frames();
+			Game.RunFrames();
 			Assert.Equal(new[] { 2, 3 }, Completed.Single().OrderBy(id => id));
 			Assert.Equal(2, Manager.GetUserPromo(2).status);
 			Assert.Equal(2, Manager.GetUserPromo(3).status);
@@ -186,7 +182,7 @@ namespace CrossPromotion.Tests
 			System.IO.StringWriter log = new System.IO.StringWriter();
 			System.Console.SetError(log);
 			Manager.StartSession();
-			Frames();
+			Game.RunFrames();
 			System.Console.SetError(stderr);
 			Assert.DoesNotContain("NullReferenceException", log.ToString());
 			StartApp(1, player);
@@ -214,7 +210,7 @@ namespace CrossPromotion.Tests
 			bool? result = null;
 			Manager.RequestUserPromo(isSuccess => result = isSuccess, "1", RequestType.Normal, Path.Auto);
 			Assert.True(request.IsWaitingForServerResponse());
-			Frames();
+			Game.RunFrames();
 			Assert.False(request.IsWaitingForServerResponse());
 			Assert.False(result);
 			Assert.Equal(Request.API.requestUserPromos, Errors.Single().api);
@@ -224,7 +220,7 @@ namespace CrossPromotion.Tests
 			CheckErrorAnswer = false;
 			result = null;
 			Manager.RequestUserPromo(isSuccess => result = isSuccess, "1", RequestType.Normal, Path.Auto);
-			Frames();
+			Game.RunFrames();
 			Assert.Null(result);
 		}
 	}
