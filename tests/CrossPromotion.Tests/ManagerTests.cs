@@ -95,6 +95,7 @@ namespace CrossPromotion.Tests
 
 			Assert.True(Manager.SendStagePlayEvent(1));
 			Assert.True(Manager.SendStageClearEvent(5));
+			Game.RunFrames();
 			Assert.True(Manager.SendToServerCompleteXPromo());
 			Game.RunFrames();
 			Assert.Equal(new[] { 2, 3 }, Completed.Single().OrderBy(id => id));

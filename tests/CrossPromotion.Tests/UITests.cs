@@ -17,19 +17,22 @@ namespace CrossPromotion.Tests
 		{
 			StartApp(1, NewPlayer());
 			string url = Url + "img/icon76.png?pool";
-			List<Texture2D> got = new List<Texture2D>();
-			UrlImageLoader.it.GetImage(url, (u, tex) => got.Add(tex), false);
-			UrlImageLoader.it.GetImage(Url + "img/missing.png", (u, tex) => got.Add(tex), false);
+			string missing = Url + "img/missing.png";
+			Dictionary<string, Texture2D> got = new Dictionary<string, Texture2D>();
+			UrlImageLoader.it.GetImage(url, (u, tex) => got[u] = tex, false);
+			UrlImageLoader.it.GetImage(missing, (u, tex) => got[u] = tex, false);
 			Game.RunFrames();
-			Assert.Equal(76, got[0].width);
-			Assert.Null(got[1]);
+			Texture2D icon = got[url];
+			Assert.Equal(76, icon.width);
+			Assert.Null(got[missing]);
 
-			UrlImageLoader.it.GetImage(url, (u, tex) => got.Add(tex), false);
-			Assert.Same(got[0], got[2]);
+			Texture2D again = null;
+			UrlImageLoader.it.GetImage(url, (u, tex) => again = tex, false);
+			Assert.Same(icon, again);
 			UrlImageLoader.it.ReturnToPool(url);
-			Assert.True(got[0] != null);
+			Assert.True(icon != null);
 			UrlImageLoader.it.ReturnToPool(url);
-			Assert.True(got[0] == null);
+			Assert.True(icon == null);
 			UrlImageLoader.it.ReturnToPool(null);
 		}
 
